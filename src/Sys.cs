@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace Solvelin.Ace.Excel
+namespace Aoc
 {
     /// <summary>
     /// Sys -help class
