@@ -161,6 +161,9 @@ namespace Solvelin.Ace.Excel
                             // Counters: [0] formulas found, [1] updated, [2] deleted, [3] field
                             // cells updated.
                             int[] totalNo = {0, 0, 0, 0};
+                            // Recreated per sheet because field cell references are local to
+                            // the sheet being converted.
+                            m_CellsWithM2kFields = new HashSet<string>();
                             if (!string.IsNullOrEmpty(cellReference))
                             {
                                 // Rejects anything not shaped as letters-then-digits, such as
@@ -180,10 +183,6 @@ namespace Solvelin.Ace.Excel
                             }
                             else
                             {
-                                // Recreated per sheet because field cell references are local to
-                                // the sheet being converted.
-                                m_CellsWithM2kFields = new HashSet<string>();
-
                                 foreach (DocumentFormat.OpenXml.Spreadsheet.Row aRow in sheetData.Elements())
                                 {
                                     // Deletions are collected and applied after the loop, since
@@ -314,8 +313,6 @@ namespace Solvelin.Ace.Excel
                 {
                     foreach (var aField in cellInfo.RefToM2kField)
                     {
-                        // m_CellsWithM2kFields is only created on the whole-sheet path; the
-                        // single-cell path reaches here with it unset.
                         if (!m_CellsWithM2kFields.Contains(aField))
                             m_CellsWithM2kFields.Add(aField);
                     }
