@@ -549,7 +549,13 @@ namespace Solvelin.Ace.Excel
                 }
                 // Filter to see if there are any links left - if not, remove the part & the reference
                 if (extrenal.Count() == 0)
+                {
+                    var externalReferences = wbPart.Workbook.ExternalReferences;
+                    externalReferences.RemoveChild(externalReferences.Elements<ExternalReference>().First(r => r.Id.Value == aInfo.Id));
+                    if (!externalReferences.HasChildren)
+                        externalReferences.Remove();
                     wbPart.DeletePart(xlPart);
+                }
             }
             
         }
