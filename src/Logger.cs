@@ -22,7 +22,7 @@ namespace Aoc
             Write("VERBOSE", format, args);
         }
 
-        private static void Write(string level, string format, params object[] args)
+        private static void Write(string level, string format, object[] args)
         {
             // A message without args is written as it is, so braces in it need no escaping.
             string msg = (args == null || args.Length == 0) ? format : string.Format(format, args);
