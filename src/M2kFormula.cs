@@ -303,8 +303,9 @@ namespace Solvelin.Ace.Excel
 
                 // remove external  ()
                 formula = sb.ToString();
-                // Removes one pair of outer brackets, e.g. (ACE(5,"last")) becomes ACE(5,"last").
-                formula = Regex.Replace(formula, @"^\((.+)\)$", "$1");
+                // Removes one pair of outer brackets, e.g. (ACE(5,"last")) becomes ACE(5,"last"),
+                // only when they match each other, so (a)*(b) is kept.
+                formula = Regex.Replace(formula, @"^\(((?>[^()]+|\((?<d>)|\)(?<-d>))*(?(d)(?!)))\)$", "$1");
 
                 // in Excel file there is bugI skip it
                 if (cellInfo.Formula.Equals(formula))

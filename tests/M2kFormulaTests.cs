@@ -8,6 +8,7 @@ namespace Solvelin.Ace.Excel.Tests
         [Theory]
         [InlineData("MEGAMA|onl!'Last 2'/100", "ACE(2,\"lastprice\")")]
         [InlineData("(MEGAMA|onl!Basis101)", "ACE(101,\"baseprice\")")]
+        [InlineData("(MEGAMA|onl!Basis101)*(2)", "(ACE(101,\"baseprice\"))*(2)")]
         [InlineData("mv(\"x\",5,\"Close\",0)/100", "ACE(5,\"closeprice\")")]
         [InlineData("mconn(1)", "NOT_IN_USE_mconn(1)")]
         [InlineData("MEGAMA|upds_no!Last1", null)]
