@@ -29,9 +29,9 @@ namespace Solvelin.Ace.Excel
         {
             props = new ExcelFileProps();
             FileStream stream=null;
+            string tempFile = null;
             try
             {
-                string tempFile;
                 try
                 {
                      // A read failure here, often a lock held by Excel, falls back to reading a
@@ -86,6 +86,8 @@ namespace Solvelin.Ace.Excel
             {
                 if (stream != null)
                     stream.Close();
+                if (tempFile != null)
+                    File.Delete(tempFile);
             }
        }
 

@@ -304,7 +304,7 @@ namespace Solvelin.Ace.Excel
                         cell.DataType = new EnumValue<CellValues>();
                     // Only rewritten when different, so an existing type element is kept
                     // otherwise.
-                    if (!cell.DataType.InnerText.Equals(cellInfo.CellType))
+                    if (!cellInfo.CellType.Equals(cell.DataType.InnerText))
                         cell.DataType.InnerText = cellInfo.CellType;
                 }
 

@@ -53,8 +53,8 @@ namespace Solvelin.Ace.Excel
             doc.XmlResolver = null;
             try
             {
-                doc.Load(stream);
-                stream.Close();
+                using (stream)
+                    doc.Load(stream);
 
                 ReadXmlStream(doc, dic);
             }
@@ -115,10 +115,10 @@ namespace Solvelin.Ace.Excel
             foreach (XmlNode node in fieldNodeList)
             {
                 //field name is always in lowercase
-                string m2kField = node.Attributes["m2k"].Value.ToLower();
+                string m2kField = node.Attributes["m2k"]?.Value.ToLower();
 
                 AFieldInfo fldInfo = new AFieldInfo();
-                fldInfo.Name       = node.Attributes["ace"].Value.ToLower();
+                fldInfo.Name       = node.Attributes["ace"]?.Value.ToLower();
 
                 XmlNode divBy100Node = node.Attributes.GetNamedItem("DivBy100");
                 if (divBy100Node != null)

@@ -15,7 +15,7 @@ namespace Aoc
             try
             {
                 // clone 
-                File.Copy(source, tmpFile);
+                File.Copy(source, tmpFile, true);
 
                 // remove if exist
                 if (File.Exists(dest))
