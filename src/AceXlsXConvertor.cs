@@ -417,10 +417,7 @@ namespace Solvelin.Ace.Excel
         private Cell GetCell(SheetData sheetData, string cellReference)
         {
             IEnumerable<Cell> cells = sheetData.Descendants<Cell>();
-            Cell ret = cells.FirstOrDefault(x => x.CellReference == cellReference);
-            if (ret == null)
-                return null;
-            return ret;
+            return cells.FirstOrDefault(x => x.CellReference == cellReference);
         }
 
 
