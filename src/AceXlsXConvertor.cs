@@ -201,7 +201,7 @@ namespace Solvelin.Ace.Excel
                                 }
                                 // Runs after all rows so every field reference collected from
                                 // rewritten formulas is known.
-                                totalNo[3] = UpdayteM2kFieldCell(m2kFormula, sheetData, wbPart);
+                                totalNo[3] = UpdateM2kFieldCell(m2kFormula, sheetData, wbPart);
 
                                 if (m_Log4Sheet == null)
                                     m_Log4Sheet = new Dictionary<string, int[]>();
@@ -345,8 +345,8 @@ namespace Solvelin.Ace.Excel
                 var externalWorkbookPart = wbPart.GetPartById(externalLinkId) as ExternalWorkbookPart;
                 if (externalWorkbookPart == null || externalWorkbookPart.ExternalLink == null)
                     continue;
-                var extrenalLink = externalWorkbookPart.ExternalLink.Elements();
-                foreach (var aItem in extrenalLink)
+                var externalLinkItems = externalWorkbookPart.ExternalLink.Elements();
+                foreach (var aItem in externalLinkItems)
                 {
                     iNum++;
 
@@ -478,7 +478,7 @@ namespace Solvelin.Ace.Excel
         /// Replaces the value of each collected field cell with the new field when GetAceField
         /// recognises it, storing it as plain string text; returns how many cells changed.
         /// </summary>
-        private int UpdayteM2kFieldCell(M2kFormula m2kFormula, SheetData sheetData, WorkbookPart wbPart )
+        private int UpdateM2kFieldCell(M2kFormula m2kFormula, SheetData sheetData, WorkbookPart wbPart )
         {
             int iCount = 0;
             if (m_CellsWithM2kFields == null)
@@ -528,11 +528,11 @@ namespace Solvelin.Ace.Excel
                 if (xlPart == null)
                     continue;
 
-                var extrenal = xlPart.ExternalLink;
+                var externalLink = xlPart.ExternalLink;
 
                 // loop through the dde link elements, remove the matching ones
                 var links = new List<DdeLink>();
-                foreach (var aLink in extrenal.Elements<DdeLink>())
+                foreach (var aLink in externalLink.Elements<DdeLink>())
                 {
                     // Links are matched by service and topic, so every identical link in the part
                     // is removed.
@@ -545,7 +545,7 @@ namespace Solvelin.Ace.Excel
                     xlPart.ExternalLink.RemoveChild(link);
                 }
                 // Filter to see if there are any links left - if not, remove the part & the reference
-                if (extrenal.Count() == 0)
+                if (externalLink.Count() == 0)
                 {
                     var externalReferences = wbPart.Workbook.ExternalReferences;
                     externalReferences.RemoveChild(externalReferences.Elements<ExternalReference>().First(r => r.Id.Value == aInfo.Id));
