@@ -233,7 +233,7 @@ namespace Solvelin.Ace.Excel
                             // advanced.
                             if (!string.IsNullOrEmpty(field))
                             {
-                                AFieldInfo fldHandler = GetAceField4Formula(ref field);
+                                AFieldInfo fldInfo = GetAceField4Formula(ref field);
                                 // exp ACE(
                                 sb.AppendFormat("ACE({0},{1})", item, field);
                                 formula = match.Result("$'");
@@ -241,7 +241,7 @@ namespace Solvelin.Ace.Excel
                                 // For fields marked DivBy100 the Ace value is already scaled, so a
                                 // following /100 or /100.00, optionally after a closing bracket,
                                 // is removed.
-                                if (fldHandler != null && fldHandler.DivBy100)
+                                if (fldInfo != null && fldInfo.DivBy100)
                                 {
                                     //remove devide  /100                               
                                     formula = Regex.Replace(formula, @"^(\)?)/100(\.0+)?", "$1");
