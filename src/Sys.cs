@@ -75,18 +75,18 @@ namespace Aoc
         }
         
         /// <summary>
-        /// GetNewFileName - try to get new file name by prefix
+        /// GetNewFileName - try to get new file name by postfix
         /// </summary>
         /// <param name="fileName">exist file and path</param>
         /// <param name="postfix">surfix</param>
         /// <returns>new file name</returns>
         public static string GetNewFileName(string fileName, string postfix)
         {
-            string defaultPrefix = "-Copy";
+            string defaultPostfix = "-Copy";
             if (!string.IsNullOrEmpty(postfix))
-                defaultPrefix = postfix;
+                defaultPostfix = postfix;
 
-            string name = Path.GetFileNameWithoutExtension(fileName) + defaultPrefix;
+            string name = Path.GetFileNameWithoutExtension(fileName) + defaultPostfix;
             name = Path.Combine(Path.GetDirectoryName(fileName),name);
 
             // Path.Combine never returns null, so this check never succeeds.
